@@ -16,12 +16,12 @@ namespace Example
         public static void Main()
         {
             Start();
-            List<GameObject> prefabs = Prefabs();
+            GameObject[] prefabs = Prefabs();
 
             // A second world, as when a player leaves and joins again
             for (int world = 1; world <= 2; world++)
             {
-                LoadWorld(prefabs.ToArray());
+                LoadWorld(prefabs);
                 Console.WriteLine("World " + world + ":");
                 foreach (GameObject prefab in prefabs)
                 {
@@ -36,7 +36,7 @@ namespace Example
         }
 
         // The prefabs the plug-in looks for, shaped like the game's
-        public static List<GameObject> Prefabs()
+        public static GameObject[] Prefabs()
         {
             GameObject ragdoll = Prefab("deer_ragdoll", Fur("deer_ragdoll"));
             ragdoll.AddComponent<Ragdoll>();
@@ -56,7 +56,7 @@ namespace Example
             // A creature and its young share one material.
             Material boar = Fur("boar"), wolf = Fur("wolf");
             prefabs.AddRange(new[] { Prefab("Boar", boar), Prefab("Boar_piggy", boar), Prefab("Wolf", wolf), Prefab("Wolf_cub", wolf) });
-            return prefabs;
+            return prefabs.ToArray();
         }
 
         // As BepInEx does: the plug-in is put on a GameObject, and Unity calls its Awake().

@@ -44,7 +44,7 @@ namespace BrightBlueDeer.Tests
         // The example's prefabs, loaded into a world
         private static GameObject[] LoadExampleWorld()
         {
-            GameObject[] prefabs = Prefabs().ToArray();
+            GameObject[] prefabs = Prefabs();
             LoadWorld(prefabs);
             return prefabs;
         }
@@ -95,7 +95,7 @@ namespace BrightBlueDeer.Tests
         public void DisabledLogsItAndPaintsNothing()
         {
             Start("Enabled = false");
-            GameObject[] prefabs = Prefabs().ToArray();
+            GameObject[] prefabs = Prefabs();
             Material[] before = prefabs.Select(MaterialOf).ToArray();
             LoadWorld(prefabs);
             Assert.Contains("Disabled in config", log.ToString());
