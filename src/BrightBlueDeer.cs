@@ -154,7 +154,7 @@ namespace BrightBlueDeer
         // The prefabs are painted by recolouring copies of their own diffuse textures here,
         // when the prefabs are registered.
         [HarmonyPostfix, HarmonyPatch(typeof(ZNetScene), "Awake")]
-        private static void PaintDeer(ZNetScene __instance)
+        private static void PaintPrefabs(ZNetScene __instance)
         {
             GameObject deer = __instance.GetPrefab(DeerPrefab);
             if (deer == null)
