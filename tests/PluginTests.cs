@@ -190,6 +190,7 @@ namespace BrightBlueDeer.Tests
             Assert.Contains("No Deer prefab found", log.ToString());
             Assert.Equal(before, prefabs.Select(MaterialOf));
         }
+
         [Fact]
         public void TryParseReadsThreeWholeNumbersFrom0To255()
         {
